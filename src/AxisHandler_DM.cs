@@ -109,6 +109,7 @@ namespace DynoMotion
 
             InitAxes(axes);
             InitAxisGroups(axGroups);
+            _IsLoaded = true;
         }
 
         public void SaveConfig()

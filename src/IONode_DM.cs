@@ -295,7 +295,7 @@ namespace DynoMotion
                         parsed = int.TryParse(returnValue, out value);
                         if(parsed)
                         {                            
-                            thisOutput.Data.DigitalValue = (value == 1);
+                            thisOutput.Data.DigitalValue = (value == 1) ^ thisOutput.Data.IsReversed;
                             return thisOutput.Data.DigitalValue;
                         }
                         else
@@ -334,7 +334,7 @@ namespace DynoMotion
                         parsed = int.TryParse(returnValue, out value);
                         if (parsed)
                         {                            
-                            thisOutput.Data.DigitalValue = (value == 1);
+                            thisOutput.Data.DigitalValue = (value == 1) ^ thisOutput.Data.IsReversed;
                             return thisOutput.Data.DigitalValue;
                         }
                         else
@@ -373,7 +373,7 @@ namespace DynoMotion
                     {
                         if (thisOutput.Data.IOType == IOType.DigitalOutput)
                         {
-                            value &= !thisOutput.Data.IsReversed;
+                            value ^= thisOutput.Data.IsReversed;
                             if (value)
                             {
                                 _Controller.WriteLine(string.Format("SetBit{0}", thisOutput.Data.ID));
@@ -421,7 +421,7 @@ namespace DynoMotion
                     {
                         if (thisOutput.Data.IOType == IOType.DigitalOutput)
                         {
-                            value &= !thisOutput.Data.IsReversed;
+                            value ^= thisOutput.Data.IsReversed;
                             if (value)
                             {
                                 _Controller.WriteLine(string.Format("SetBit{0}", thisOutput.Data.ID));
@@ -648,7 +648,7 @@ namespace DynoMotion
                     {
                         bool parsed = false;
                         int value = -1;
-                        string returnValue = _Controller.WriteLineReadLine(string.Format("ADC{0}", thisOutput.Data.ID));
+                        string returnValue = _Controller.WriteLineReadLine(string.Format("DAC{0}", thisOutput.Data.ID));
                         parsed = int.TryParse(returnValue, out value);
                         if (parsed)
                         {
@@ -688,7 +688,7 @@ namespace DynoMotion
                     {
                         bool parsed = false;
                         int value = -1;
-                        string returnValue = _Controller.WriteLineReadLine(string.Format("ADC{0}", thisOutput.Data.ID));
+                        string returnValue = _Controller.WriteLineReadLine(string.Format("DAC{0}", thisOutput.Data.ID));
                         parsed = int.TryParse(returnValue, out value);
                         if (parsed)
                         {
@@ -813,7 +813,7 @@ namespace DynoMotion
                     {
                         if (thisOutput.Data.IOType == IOType.DigitalOutput)
                         {
-                            value &= !thisOutput.Data.IsReversed;
+                            value ^= thisOutput.Data.IsReversed;
                             if (value)
                             {
                                 _Controller.WriteLine(string.Format("SetBitBuf{0}", thisOutput.Data.ID));
@@ -855,7 +855,7 @@ namespace DynoMotion
                     {
                         if (thisOutput.Data.IOType == IOType.DigitalOutput)
                         {
-                            value &= !thisOutput.Data.IsReversed;
+                            value ^= thisOutput.Data.IsReversed;
                             if (value)
                             {
                                 _Controller.WriteLine(string.Format("SetBitBuf{0}", thisOutput.Data.ID));

@@ -31,7 +31,7 @@ namespace DynoMotion
             set 
             { 
                 _MachineData = value;
-                this.OnPropertyChanged("MachineData");
+                this.OnPropertyChanged("Data");
             }
         }
         public MachineState MachineStatus
@@ -131,6 +131,7 @@ namespace DynoMotion
             _AxisHandler = new AxisHandler_DM(_Controller, _DataProvider, _IsConnected);
             _Interpreter = new Interpreter_DM(_Controller, _DataProvider, _IsConnected);
             _WorkUnitHandler = new WorkUnitHandler(_DataProvider, _IOHandler);
+            _IsLoaded = true;
         }
         public void SaveConfig()
         {
@@ -222,7 +223,14 @@ namespace DynoMotion
                         cancellationToken.ThrowIfCancellationRequested();
                         if(!_PauseRequested)
                         {
-                            UpdateData();
+                            try
+                            {
+                                UpdateData();
+                            }
+                            catch (Exception ex)
+                            {
+                                _Controller_MessageUpdated(ex.Message);
+                            }
                         }
                         Thread.Sleep(100);
                     }
@@ -346,6 +354,7 @@ namespace DynoMotion
         {
             System.Collections.Generic.List<IONodeData> io = _DataProvider.GetIONodes().Where(x => x.IsActive == true).ToList();
             InitIO(io);
+            _IsLoaded = true;
         }
 
         public void SaveConfig()

@@ -65,12 +65,16 @@ namespace DynoMotion.Tests
             Assert.Equal("0 1 -1 -1 -1 -1", Board("DefineCS"));
             Assert.True(_Machine.Interpreter.Data.IsConnected);
             Assert.NotNull(_Machine.WorkUnitHandler);
+            Assert.True(_Machine.IsLoaded && ((IOHandler_DM)_Machine.IOHandler).IsLoaded && ((AxisHandler_DM)_Machine.AxisHandler).IsLoaded);
         }
 
         [Fact]
         public void SaveConfig_HandsEverythingToTheRepository()
         {
             Load();
+            List<string> changed = new List<string>();
+            _Machine.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+            _Machine.Data = new MachineData();
             _Repository.IONodes.Clear();
             _Repository.Axes.Clear();
             _Repository.AxisGroups.Clear();
@@ -78,7 +82,8 @@ namespace DynoMotion.Tests
 
             _Machine.SaveConfig();
 
-            Assert.NotNull(_Repository.Machine);
+            Assert.Same(_Machine.Data, _Repository.Machine);
+            Assert.Equal(new[] { "Data" }, changed);
             Assert.Equal("KFLOP", _Repository.IONodes.Single().Name);
             Assert.Equal(new[] { "X", "Y" }, _Repository.Axes.Select(x => x.Name));
             Assert.Equal("XY", _Repository.AxisGroups.Single().Name);
@@ -108,6 +113,8 @@ namespace DynoMotion.Tests
         [Fact]
         public void DigitalOutputs_SetToggleAndPulse_ReachTheBoard()
         {
+            _Repository.IONodes[0].Segments[0].Points.Add(MemoryDataRepository.Point(6, "Brake", IOType.DigitalOutput));
+            _Repository.IONodes[0].Segments[0].Points.Last().IsReversed = true;
             Load();
             IONode_DM node = Node;
 
@@ -124,6 +131,17 @@ namespace DynoMotion.Tests
             node.PulseOutput(0, 4, true, 2, 1);
             node.PulseOutput(0, "Spindle", true, 1, 1);
             Assert.Equal("0", Board("ReadBit4"));
+
+            node.SetOutput(0, "Brake", false);
+            Assert.Equal("1", Board("ReadBit6"));
+            node.SetOutput(0, 6, true);
+            Assert.Equal("0", Board("ReadBit6"));
+            Assert.True(node.GetOutput(0, "Brake"));
+            node.ToggleOutput(0, 6);
+            node.PulseOutput(0, "Brake", true, 2, 1);
+            Assert.Equal("1", Board("ReadBit6"));
+            node.QueIOState(0, "Brake", true);
+            Assert.Equal("0", Board("ReadBit6"));
         }
 
         [Fact]
@@ -276,7 +294,12 @@ namespace DynoMotion.Tests
         public void Monitor_ReadsTheBoardUntilPausedOrStopped()
         {
             _Repository.Interpreter.IsRunning = true;
-            Load();
+            List<string> console = new List<string>();
+            _Machine = new Machine_DM(_Repository);
+            _Machine.OnDeviceConsoleCallback += message => console.Add(message);
+            _Machine.StartMonitor();
+            Assert.True(WaitFor(() => console.Count > 0));
+            _Machine.LoadConfig();
             IONode_DM node = Node;
             node.Data.IsConnected = false;
             Board("SetBit1");
@@ -285,7 +308,6 @@ namespace DynoMotion.Tests
             Board("DAC3=30");
             Board("Pos1=12.5");
 
-            _Machine.StartMonitor();
             Assert.True(WaitFor(() => node.GetPoint(0, "Start").Data.DigitalValue));
             _Machine.PauseMonitor();
             Thread.Sleep(200);

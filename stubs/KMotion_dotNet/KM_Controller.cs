@@ -88,7 +88,9 @@ namespace KMotion_dotNet
                         if (!assigned || channel >= BitCount || (value != 0 && value != 1)) break;
                         return null;
                     case "DAC":
-                        if (!assigned || channel >= AnalogCount) break;
+                        if (channel >= AnalogCount) break;
+                        if (!assigned)
+                            return _DAC[channel].ToString(CultureInfo.InvariantCulture);
                         _DAC[channel] = (int)value;
                         return null;
                     case "ADC":
