@@ -157,14 +157,14 @@ namespace DynoMotion
                 {
                     if (point.Data.IOType == IOType.DigitalInput)
                     {
-                        _Controller.WriteLine(string.Format("SetBitDirection{0}={1}", point.Data.ID, (int)0));
+                        _Controller.WriteLine(string.Format("SetBitDirection{0}={1}", point.Data.ID, 0));
                     }
                 }
                 foreach (IOPoint point in _Outputs)
                 {
                     if (point.Data.IOType == IOType.DigitalOutput)
                     {
-                        _Controller.WriteLine(string.Format("SetBitDirection{0}={1}", point.Data.ID, (int)1));
+                        _Controller.WriteLine(string.Format("SetBitDirection{0}={1}", point.Data.ID, 1));
                     }
                 }
             }

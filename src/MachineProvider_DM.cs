@@ -216,7 +216,7 @@ namespace DynoMotion
         {
             _CancellationTokenSource = new CancellationTokenSource();
             CancellationToken cancellationToken = _CancellationTokenSource.Token;
-            var task = Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
                 {
                     while (true)
                     {
